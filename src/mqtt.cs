@@ -244,9 +244,8 @@ namespace rfid_manage.code
                         rfid_label_buff[tag_numb].device_id = device_id;
                         rfid_label_buff[tag_numb].temp = temp;
                         rfid_label_buff[tag_numb].time = DateTime.Now;
-                        // The buffer starts its count at 0 while the table shows 1 for this first
-                        // reading.
-                        rfid_label_buff[tag_numb].count = 0;
+                        // The first reading counts as 1, as the table shows it.
+                        rfid_label_buff[tag_numb].count = 1;
 
                         int num = main_form.main_form_handle.disp_device.Items.Count;
                         int nx = 0;
