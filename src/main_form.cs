@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using rfid_manage.code;
@@ -20,7 +21,7 @@ namespace rfid_manage
 
         private void main_form_Load(object sender, EventArgs e)
         {
-            mqtt.mqtt_init();
+            mqtt.mqtt_init().ContinueWith(t => Console.WriteLine(t.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private void read_button_Click(object sender, EventArgs e)

@@ -56,7 +56,7 @@ namespace rfid_manage.code
             // Removing line breaks joins the lines, so the key names alone separate the values.
             // The keys must appear in the order listed below, and an empty value shifts every
             // later index.
-            mqtt_config = mqtt_config.Replace("\r\n", null);
+            mqtt_config = mqtt_config.Replace("\r\n", null).Replace("\n", null);
             string[] sArray = mqtt_config.Split(new string[] { "mqtt_server=", "mqtt_port=", "mqtt_username=", "mqtt_password=", "mqtt_recv_subject=" }, StringSplitOptions.RemoveEmptyEntries);
             string mqtt_server = sArray[0];
             int mqtt_port = int.Parse(sArray[1]);
@@ -80,8 +80,8 @@ namespace rfid_manage.code
             mqttClient.UseDisconnectedHandler(e =>
             {
                 // Reconnecting re-reads the config and builds a new client. The call is not
-                // awaited, so the log line prints first.
-                mqtt_init();
+                // awaited, so the log line prints first; a failure is logged when it ends.
+                mqtt_init().ContinueWith(t => Console.WriteLine(t.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
                 Console.WriteLine("MQTT连接断开");
             });
 
