@@ -90,7 +90,7 @@ namespace rfid_manage.code
                 }
                 else
                 {
-                    main_form.main_form_handle.com_verify.SelectedIndex = (int)Device_param.device_parity_check;
+                    main_form.main_form_handle.com_verify.SelectedIndex = Device_param.device_parity_check;
                 }
 
                 // Power values 0..33 are used as combo box indices, so the list must hold 34
@@ -101,7 +101,7 @@ namespace rfid_manage.code
                 }
                 else
                 {
-                    main_form.main_form_handle.rfid_power.SelectedIndex = (int)Device_param.rfid_power_control;
+                    main_form.main_form_handle.rfid_power.SelectedIndex = Device_param.rfid_power_control;
                 }
 
                 // Always eight hex digits with zero padding: 0x1234 shows as 00001234.

@@ -251,7 +251,7 @@ namespace rfid_manage.code
                         int nx = 0;
                         for (; nx < num; nx++)
                         {
-                            string ssx = main_form.main_form_handle.disp_device.Items[(int)nx].ToString();
+                            string ssx = main_form.main_form_handle.disp_device.Items[nx].ToString();
                             if (ssx == device_id.ToString("X"))
                             {
                                 break;
@@ -308,7 +308,7 @@ namespace rfid_manage.code
 
             //表格里不存在则添加
             ListViewItem listViewItem = new ListViewItem((index + 1).ToString());
-            listViewItem.ImageIndex = (int)index;
+            listViewItem.ImageIndex = index;
             listViewItem.SubItems.Add(label_id);
             listViewItem.SubItems.Add(device_id);
             listViewItem.SubItems.Add(temp);
